@@ -399,8 +399,8 @@ public partial class MainWindowViewModel : ViewModelBase
             var cached = _cacheService.LoadGames();
             if (cached.HasValue)
             {
-                PopulateGameCards(cached.Value.response.Games, _settings.SelectedGameId);
-                GamesErrorText = "Offline — showing cached game list from " + FormatAge(cached.Value.cachedAt);
+                PopulateGameCards(cached.Value.Data.Games, _settings.SelectedGameId);
+                GamesErrorText = "Offline — showing cached game list from " + FormatAge(cached.Value.CachedAt);
             }
             else
             {
@@ -508,7 +508,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] private string _storageTotalText = "0%";
     [ObservableProperty] private double _storageBarFraction;
 
-    public string BackupFolderPath => _backupService.GetLocalStorageInfo().path;
+    public string BackupFolderPath => _backupService.GetLocalStorageInfo().dir;
 
     private void LoadBackups()
     {
@@ -573,7 +573,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     // A total of 0 gives 0 instead of dividing by zero. For example, 512 MB used
                     // of 1 GB shows "50%" with a bar at 0.5. The bar is clamped to 0–1, but the
                     // text can exceed 100%.
-                    var fraction = info.Value.total > 0 ? (double)info.Value.used / info.Value.total : 0;
+                    var fraction = info.Value.quota > 0 ? (double)info.Value.used / info.Value.quota : 0;
                     StorageTotalText = $"{fraction * 100:F0}%";
                     StorageBarFraction = Math.Clamp(fraction, 0, 1);
                 }
@@ -1221,9 +1221,9 @@ public partial class MainWindowViewModel : ViewModelBase
             var cached = _cacheService.LoadMods();
             if (cached.HasValue)
             {
-                PopulateModList(cached.Value.response);
+                PopulateModList(cached.Value.Data);
                 IsOffline = true;
-                OfflineBannerText = "No connection — showing cached mod list from " + FormatAge(cached.Value.cachedAt);
+                OfflineBannerText = "No connection — showing cached mod list from " + FormatAge(cached.Value.CachedAt);
                 HasError = false;
                 ErrorMessage = "";
                 StatusText = $"Offline — {Mods.Count} cached mods";
@@ -1538,7 +1538,7 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             // MetadataLoadContext needs a core library it can resolve, plus the runtime's own
             // assemblies, to read attribute data.
-            var coreAssemblyPath = Path.Combine(AppContext.BaseDirectory, "System.Private.CoreLib.dll");
+            var coreAssemblyPath = typeof(object).Assembly.Location;
             var paths = new List<string> { dllPath, coreAssemblyPath };
             var runtimeDir = RuntimeEnvironment.GetRuntimeDirectory();
             paths.AddRange(Directory.GetFiles(runtimeDir, "*.dll"));

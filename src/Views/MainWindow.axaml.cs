@@ -75,4 +75,15 @@ public partial class MainWindow : Window
         if (result.Count > 0)
             vm.SetExtraSourceRootPath(dir, result[0].TryGetLocalPath() ?? "");
     }
+
+    /// <summary>
+    /// Returns a new panel on every call, so each items control gets its own instance rather
+    /// than sharing one.
+    /// </summary>
+    private static Panel BuildItemsPanel()
+    {
+        // Horizontal orientation fills each row left to right and wraps to a new row when the
+        // width runs out.
+        return new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
+    }
 }
