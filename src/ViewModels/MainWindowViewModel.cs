@@ -1350,8 +1350,8 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 // Claiming here keeps later server mods from fuzzy-matching the same DLL. It also
                 // lets the unlisted pass below drop a local entry for a file that a server mod now
-                // owns.
-                if (foundDllPath is not null) claimedPaths.Add(foundDllPath);
+                // owns. Both forms are claimed, as below, so a disabled DLL is not listed again.
+                if (foundDllPath is not null) { claimedPaths.Add(foundDllPath); claimedPaths.Add(foundDllPath + ".old"); }
 
                 if (installed is null)
                 {

@@ -126,9 +126,11 @@ public partial class ModItemViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// ShowProgress reads IsWorking, not Progress, so this notification does not follow a change in
-    /// its value.
+    /// ShowProgress reads IsWorking, so it is raised with CanInstall when IsWorking changes.
     /// </summary>
-    partial void OnProgressChanged(double value) => OnPropertyChanged(nameof(ShowProgress));
-    partial void OnIsWorkingChanged(bool value) => OnPropertyChanged(nameof(CanInstall));
+    partial void OnIsWorkingChanged(bool value)
+    {
+        OnPropertyChanged(nameof(CanInstall));
+        OnPropertyChanged(nameof(ShowProgress));
+    }
 }

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using ModManager.ViewModels;
@@ -14,6 +15,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        ModCards.ItemsPanel = new FuncTemplate<Panel?>(BuildItemsPanel);
+        GameCards.ItemsPanel = new FuncTemplate<Panel?>(BuildItemsPanel);
     }
 
     /// <summary>

@@ -18,7 +18,17 @@ namespace ModManager.Tests;
 public static class TestEnvironment
 {
     public static readonly string Root = Directory.CreateTempSubdirectory("mm-tests-").FullName;
-    public static string OpenedLog => Path.Combine(Root, "opened.log");
+    private static string OpenedLog => Path.Combine(Root, "opened.log");
+
+    /// <summary>
+    /// Whether the desktop was handed this address within a few seconds (xdg-open runs apart).
+    /// </summary>
+    public static bool WasOpened(string address)
+    {
+        for (var i = 0; i < 100; i++, Thread.Sleep(50))
+            if (File.Exists(OpenedLog) && File.ReadLines(OpenedLog).Contains(address)) return true;
+        return false;
+    }
 
     [ModuleInitializer, System.Runtime.Versioning.SupportedOSPlatform("linux")]
     internal static void Init()
