@@ -245,7 +245,7 @@ public class BackupService
             ZipFile.ExtractToDirectory(zipPath, tempDir, overwriteFiles: true);
 
             // Update snapshot file list to match what we actually extracted
-            snapshot.Id = tempId;
+            snapshot = snapshot with { Id = tempId };
             // The list is rebuilt from disk because cloud list entries carry an empty Files array.
             snapshot.Files = Directory.GetFiles(tempDir, "*", SearchOption.AllDirectories)
                 .Select(f => Path.GetRelativePath(tempDir, f)).ToArray();

@@ -624,6 +624,8 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
+                    // Reports still queued when the work has ended would hide its result.
+                    if (!IsCreatingBackup) return;
                     BackupStatusText = p.msg;
                     BackupProgress = p.pct;
                 });
@@ -670,6 +672,7 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
+                    if (!IsRestoringBackup) return;
                     BackupStatusText = p.msg;
                     BackupProgress = p.pct;
                 });
@@ -721,6 +724,7 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
+                    if (!IsRestoringBackup) return;
                     BackupStatusText = p.msg;
                     BackupProgress = p.pct;
                 });
