@@ -834,7 +834,6 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void LoadSourceMods()
     {
-        OnPropertyChanged(nameof(DevSourceSummary));
         SourceMods.Clear();
         // Walk every configured root — the required ModSourceRoot plus any
         // extra roots. Each subfolder of a root that holds a .csproj is one mod.
@@ -876,6 +875,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 }
             }
         }
+        OnPropertyChanged(nameof(DevSourceSummary));
     }
 
     [RelayCommand]

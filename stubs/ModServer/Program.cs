@@ -76,6 +76,7 @@ public static class StubServer
                 store.UpdateMod(id, m =>
                 {
                     m["version"] = form["version"].ToString();
+                    m["file_name"] = file.FileName;
                     m["changelog"] = form["changelog"].ToString();
                     m["updated_at"] = DateTime.UtcNow.ToString("yyyy-MM-dd");
                 });
