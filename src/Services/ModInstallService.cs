@@ -52,9 +52,9 @@ public class ModInstallService
             string[] files;
             if (IsZip(tempFile))
             {
-                using (var zip = ZipFile.OpenRead(tempFile))
-                    files = zip.Entries.Where(e => !string.IsNullOrEmpty(e.Name)).Select(e => e.FullName).ToArray();
-                ZipFile.ExtractToDirectory(tempFile, pluginsPath, overwriteFiles: true);
+                using var zip = ZipFile.OpenRead(tempFile);
+                files = zip.Entries.Where(e => !string.IsNullOrEmpty(e.Name)).Select(e => e.FullName).ToArray();
+                zip.ExtractToDirectory(pluginsPath, overwriteFiles: true);
             }
             else
             {
