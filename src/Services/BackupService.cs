@@ -246,9 +246,10 @@ public class BackupService
 
             // Update snapshot file list to match what we actually extracted
             snapshot = snapshot with { Id = tempId };
-            // The list is rebuilt from disk because cloud list entries carry an empty Files array.
+            // The list is rebuilt from disk because cloud list entries carry an empty Files array;
+            // the archive's own snapshot.json is not a file to restore.
             snapshot.Files = Directory.GetFiles(tempDir, "*", SearchOption.AllDirectories)
-                .Select(f => Path.GetRelativePath(tempDir, f)).ToArray();
+                .Select(f => Path.GetRelativePath(tempDir, f)).Where(f => f != "snapshot.json").ToArray();
             // The original snapshot.json from the archive, if any, is overwritten with this
             // rebuilt one.
             await File.WriteAllTextAsync(

@@ -83,6 +83,7 @@ public class BackupTests
         TestEnvironment.Pump();
         Assert.Equal("Cloud restore complete — restart the game.", vm.BackupStatusText);
         Assert.Equal("[General]\nSpeed = 1\n", File.ReadAllText(config));
+        Assert.False(File.Exists(Path.Combine(game, "snapshot.json")));
 
         await vm.DeleteCloudBackupCommand.ExecuteAsync(cloudOnly);
         Assert.Equal("Cloud backup deleted.", vm.BackupStatusText);
