@@ -38,7 +38,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private readonly ConfigEditorService _configEditorService;
     private readonly CacheService _cacheService;
     private AppSettings _settings;
-    private readonly int? _autoInstallModId;
+    private int? _autoInstallModId;
 
     public MainWindowViewModel(
         SettingsService settingsService,
@@ -1206,10 +1206,11 @@ public partial class MainWindowViewModel : ViewModelBase
             // Auto-install a mod requested at startup
             if (_autoInstallModId.HasValue)
             {
-                // The requested id is kept for the lifetime of this view model, so this check
-                // repeats after every successful refresh, including timer ticks. It acts only
-                // while the mod reports CanInstall.
+                // The requested id is dropped by the first refresh that lists the mod, so later
+                // refreshes and timer ticks install nothing. It acts only while the mod reports
+                // CanInstall.
                 var mod = Mods.FirstOrDefault(m => m.ServerMod.Id == _autoInstallModId.Value);
+                if (mod is not null) _autoInstallModId = null;
                 if (mod is not null && mod.CanInstall)
                 {
                     ActiveRoute = "Browse";

@@ -75,6 +75,10 @@ public class CatalogueTests
         await vm.RefreshCommand.ExecuteAsync(null);
         Assert.True(File.Exists(Path.Combine(plugins, "CoreLibrary.dll")));
         Assert.Equal("Core Library", vm.SelectedMod?.Name);
+
+        vm.DeleteModCommand.Execute(Mod(vm, "Core Library"));
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.False(File.Exists(Path.Combine(plugins, "CoreLibrary.dll")));
     }
 
     [AvaloniaFact]
