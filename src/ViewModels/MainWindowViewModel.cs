@@ -356,7 +356,9 @@ public partial class MainWindowViewModel : ViewModelBase
                 Downloads = 0,
                 UpdatedAt = manual.InstalledAt.ToString("yyyy-MM-dd"),
             }, manual);
-            vm.IsEnabled = File.Exists(Path.Combine(_settings.PluginsPath, manual.FileName));
+            var manualDll = manual.ExtractedFiles?.FirstOrDefault(f =>
+                f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) ?? manual.FileName;
+            vm.IsEnabled = File.Exists(Path.Combine(_settings.PluginsPath, manualDll));
             Mods.Add(vm);
         }
 
@@ -1276,7 +1278,7 @@ public partial class MainWindowViewModel : ViewModelBase
             .Concat(Directory.GetFiles(pluginsPath, "*.dll.old", SearchOption.AllDirectories))
             .ToList();
         // This list includes disabled ".dll.old" files, and their Path keeps the ".old" suffix.
-        var diskDlls = dllFiles.Select(ExtractDllMetadata).ToList();
+        var diskDlls = dllFiles.Select(f => ExtractDllMetadata(f, pluginsPath)).ToList();
 
         var serverModIds = new HashSet<int>(serverMods.Select(s => s.Id));
 
@@ -1534,7 +1536,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// Extracts metadata from a plugin DLL: the DLL filename, the [BepInPlugin] Name, and the [BepInPlugin] Version (using MetadataLoadContext).
     /// Falls back to the file version info if no plugin version is found; otherwise the version stays empty.
     /// </summary>
-    private static DllMetadata ExtractDllMetadata(string dllPath)
+    private static DllMetadata ExtractDllMetadata(string dllPath, string pluginsPath)
     {
         var pluginVersion = "";
         var pluginName = "";
@@ -1548,8 +1550,8 @@ public partial class MainWindowViewModel : ViewModelBase
             var runtimeDir = RuntimeEnvironment.GetRuntimeDirectory();
             paths.AddRange(Directory.GetFiles(runtimeDir, "*.dll"));
 
-            // Also include BepInEx core DLLs from the BepInEx directory if available
-            var gameRoot = Path.GetDirectoryName(Path.GetDirectoryName(dllPath));
+            // Also include BepInEx core DLLs from the BepInEx directory (beside plugins) if available
+            var gameRoot = Path.GetDirectoryName(pluginsPath);
             if (gameRoot is not null)
             {
                 var bepInCore = Path.Combine(gameRoot, "core");

@@ -105,12 +105,12 @@ public class CatalogueTests
     {
         await using var server = await StandIn.StartAsync();
         var (vm, plugins) = Start(server);
-        var dll = Path.Combine(plugins, "HandPlugin.dll");
-        WritePlugin(dll, "Hand Made Plugin", "3.4.5");
+        var dll = Path.Combine(plugins, "HandPlugin", "HandPlugin.dll");
+        WritePlugin(dll, Path.Combine(plugins, "..", "core"), "Hand Made Plugin", "3.4.5");
         await vm.RefreshCommand.ExecuteAsync(null);
 
         var local = vm.LibraryMods.Single();
-        Assert.Equal(("handmadeplugin", "3.4.5"), (local.Name, local.InstalledVersion));
+        Assert.Equal(("handmadeplugin", "3.4.5", true), (local.Name, local.InstalledVersion, local.IsEnabled));
         vm.ToggleModCommand.Execute(local);
         Assert.True(File.Exists(dll + ".old") && !File.Exists(dll));
         await vm.RefreshCommand.ExecuteAsync(null);
@@ -191,22 +191,26 @@ public class CatalogueTests
     }
 
     /// <summary>
-    /// Writes a plugin DLL whose type carries a [BepInPlugin(guid, name, version)] attribute.
+    /// Writes a plugin DLL whose type carries a [BepInPlugin(guid, name, version)] attribute, the
+    /// attribute's type lying in BepInEx.dll in the core folder.
     /// </summary>
-    private static void WritePlugin(string path, string name, string version)
+    private static void WritePlugin(string path, string coreDir, string name, string version)
     {
-        var assembly = new PersistedAssemblyBuilder(new AssemblyName(Path.GetFileNameWithoutExtension(path)), typeof(object).Assembly);
-        var module = assembly.DefineDynamicModule("Plugin");
-        var attribute = module.DefineType("BepInPlugin", TypeAttributes.Public, typeof(Attribute));
+        var bepInEx = new PersistedAssemblyBuilder(new AssemblyName("BepInEx"), typeof(object).Assembly);
+        var attribute = bepInEx.DefineDynamicModule("BepInEx").DefineType("BepInPlugin", TypeAttributes.Public, typeof(Attribute));
         var ctor = attribute.DefineConstructor(MethodAttributes.Public, CallingConventions.Standard, [typeof(string), typeof(string), typeof(string)]);
         var il = ctor.GetILGenerator();
         il.Emit(OpCodes.Ldarg_0);
         il.Emit(OpCodes.Call, typeof(Attribute).GetConstructor(BindingFlags.NonPublic | BindingFlags.Instance, Type.EmptyTypes)!);
         il.Emit(OpCodes.Ret);
         attribute.CreateType();
+        bepInEx.Save(Path.Combine(Directory.CreateDirectory(coreDir).FullName, "BepInEx.dll"));
+        var assembly = new PersistedAssemblyBuilder(new AssemblyName(Path.GetFileNameWithoutExtension(path)), typeof(object).Assembly);
+        var module = assembly.DefineDynamicModule("Plugin");
         var plugin = module.DefineType("Plugin", TypeAttributes.Public);
         plugin.SetCustomAttribute(new CustomAttributeBuilder(ctor, ["test.plugin", name, version]));
         plugin.CreateType();
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         assembly.Save(path);
     }
 }
