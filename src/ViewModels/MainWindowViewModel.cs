@@ -626,9 +626,9 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
-                    // Reports still queued when the work has ended would hide its result.
-                    if (!IsCreatingBackup) return;
-                    BackupStatusText = p.msg;
+                    // Reports still queued when the work has ended would hide its result text, so
+                    // they move only the bar, which ends on the last value reported.
+                    if (IsCreatingBackup) BackupStatusText = p.msg;
                     BackupProgress = p.pct;
                 });
             });
@@ -647,8 +647,8 @@ public partial class MainWindowViewModel : ViewModelBase
                     BackupStatusText = uploadOk
                         ? "Backup created and uploaded: " + snap.Label
                         : "Backup created (cloud upload failed: " + uploadError + "): " + snap.Label);
-                await RefreshStorageAsync();
             }
+            await RefreshStorageAsync();
         }
         catch (Exception ex)
         {
@@ -674,8 +674,7 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
-                    if (!IsRestoringBackup) return;
-                    BackupStatusText = p.msg;
+                    if (IsRestoringBackup) BackupStatusText = p.msg;
                     BackupProgress = p.pct;
                 });
             });
@@ -697,6 +696,7 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         _backupService.DeleteBackup(snapshot.Id);
         LoadBackups();
+        _ = RefreshStorageAsync();
         if (SelectedBackup?.Id == snapshot.Id) SelectedBackup = null;
     }
 
@@ -726,8 +726,7 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
-                    if (!IsRestoringBackup) return;
-                    BackupStatusText = p.msg;
+                    if (IsRestoringBackup) BackupStatusText = p.msg;
                     BackupProgress = p.pct;
                 });
             });

@@ -36,9 +36,6 @@ public class BackupTests
         Assert.Equal("Backup created: Before update", vm.BackupStatusText);
         var backup = Assert.Single(vm.Backups);
         Assert.Equal((1, false), (backup.ModCount, backup.IsCloudOnly));
-        vm.NavigateCommand.Execute("Library");
-        vm.NavigateCommand.Execute("Backup");
-        TestEnvironment.Pump();
         Assert.Equal("LOCAL STORAGE", vm.StorageLabel);
         Assert.Matches("^[1-9][0-9]* B used$", vm.StorageUsedText);
 
@@ -46,14 +43,16 @@ public class BackupTests
         File.Delete(Path.Combine(game, "BepInEx", "plugins", "CoreLibrary.dll"));
         await vm.RestoreBackupCommand.ExecuteAsync(backup);
         TestEnvironment.Pump();
-        Assert.Equal("Restore complete — restart the game.", vm.BackupStatusText);
+        Assert.Equal(("Restore complete — restart the game.", 100.0), (vm.BackupStatusText, vm.BackupProgress));
         Assert.Equal("[General]\nSpeed = 1\n", File.ReadAllText(config));
         Assert.True(File.Exists(Path.Combine(game, "BepInEx", "plugins", "CoreLibrary.dll")));
 
         vm.OpenBackupsFolderCommand.Execute(null);
         Assert.True(TestEnvironment.WasOpened(vm.BackupFolderPath));
         vm.DeleteBackupCommand.Execute(backup);
+        TestEnvironment.Pump();
         Assert.Empty(vm.Backups);
+        Assert.Equal("0 B used", vm.StorageUsedText);
 
         await vm.CreateBackupCommand.ExecuteAsync(null);
         Assert.StartsWith($"Backup {DateTime.Now:yyyy-MM-dd}", Assert.Single(vm.Backups).Label);
