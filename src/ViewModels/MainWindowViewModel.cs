@@ -1317,8 +1317,10 @@ public partial class MainWindowViewModel : ViewModelBase
 
                     if (foundDllPath is not null)
                     {
+                        // A disabled DLL is listed under its ".old" path.
                         detectedVersion = diskDlls
-                            .FirstOrDefault(d => string.Equals(d.Path, foundDllPath, pathComp))?.PluginVersion;
+                            .FirstOrDefault(d => string.Equals(d.Path, foundDllPath, pathComp) ||
+                                                 string.Equals(d.Path, foundDllPath + ".old", pathComp))?.PluginVersion;
                     }
                 }
             }
@@ -1347,7 +1349,11 @@ public partial class MainWindowViewModel : ViewModelBase
                 if (bestMatch is not null)
                 {
                     matched = true;
-                    foundDllPath = bestMatch.Path;
+                    // A disabled DLL is claimed and recorded in its enabled form, as a recorded
+                    // file is, so the next sync finds it through the recorded path.
+                    foundDllPath = bestMatch.Path.EndsWith(".old", StringComparison.OrdinalIgnoreCase)
+                        ? bestMatch.Path.Substring(0, bestMatch.Path.Length - 4)
+                        : bestMatch.Path;
                     detectedVersion = bestMatch.PluginVersion;
                 }
             }
@@ -1371,7 +1377,7 @@ public partial class MainWindowViewModel : ViewModelBase
                         Name = serverMod.Name,
                         FileName = serverMod.FileName,
                         Version = !string.IsNullOrWhiteSpace(detectedVersion) ? detectedVersion : serverMod.Version,
-                        InstalledAt = foundDllPath is not null ? File.GetLastWriteTimeUtc(foundDllPath) : DateTime.UtcNow,
+                        InstalledAt = foundDllPath is not null ? File.GetLastWriteTimeUtc(File.Exists(foundDllPath) ? foundDllPath : foundDllPath + ".old") : DateTime.UtcNow,
                         ExtractedFiles = foundDllPath is not null ? new[] { Path.GetRelativePath(pluginsPath, foundDllPath) } : Array.Empty<string>()
                     });
                 }

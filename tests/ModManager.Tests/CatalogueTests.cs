@@ -61,10 +61,12 @@ public class CatalogueTests
         Assert.Empty(vm.UpdateMods);
         Assert.Equal("1.3.0", new SettingsService().LoadManifest().Mods.Single(m => m.ModId == 2).Version);
 
-        // A disabled mod from a zip stays one library entry.
+        // A disabled mod from a zip stays one library entry, with the version its DLL carries.
+        WritePlugin(Path.Combine(plugins, "BetterMaps", "BetterMaps.dll"), Path.Combine(plugins, "..", "core"), "Better Maps", "1.3.1");
         vm.ToggleModCommand.Execute(Mod(vm, "Better Maps"));
         await vm.RefreshCommand.ExecuteAsync(null);
         Assert.Equal(2, vm.LibraryMods.Count());
+        Assert.Equal("1.3.1", Mod(vm, "Better Maps").InstalledVersion);
     }
 
     [AvaloniaFact]
@@ -151,7 +153,7 @@ public class CatalogueTests
     {
         await using var server = await StandIn.StartAsync();
         var (vm, plugins) = Start(server);
-        File.WriteAllText(Path.Combine(plugins, "Core_Library.dll"), "by hand");
+        File.WriteAllText(Path.Combine(plugins, "Core_Library.dll.old"), "by hand, disabled");
         File.WriteAllText(Path.Combine(plugins, "Retired.dll"), "old mod");
         new SettingsService().SaveManifest(new InstalledModManifest
         {
@@ -168,6 +170,9 @@ public class CatalogueTests
         Assert.DoesNotContain(manifest, m => m.ModId == 2);
         Assert.True(manifest.Single(m => m.Name == "Retired") is { ModId: 0, IsUnlisted: true });
         Assert.Equal("Installed", Mod(vm, "Retired").StatusLabel);
+        // The adopted DLL is disabled, so the next sync lists it once, as disabled.
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal((2, false), (vm.LibraryMods.Count(), Mod(vm, "Core Library").IsEnabled));
     }
 
     [Fact]
