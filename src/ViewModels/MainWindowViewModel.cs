@@ -1512,7 +1512,7 @@ public partial class MainWindowViewModel : ViewModelBase
             workingList.Add(new InstalledMod
             {
                 ModId = 0,
-                Name = !string.IsNullOrEmpty(d.PluginNameNorm) ? d.PluginNameNorm : Path.GetFileNameWithoutExtension(d.Path),
+                Name = !string.IsNullOrEmpty(d.PluginName) ? d.PluginName : Path.GetFileNameWithoutExtension(d.Path),
                 FileName = fileName,
                 Version = d.PluginVersion,
                 InstalledAt = File.GetLastWriteTimeUtc(d.Path),
@@ -1613,10 +1613,10 @@ public partial class MainWindowViewModel : ViewModelBase
         var fileNameNorm = NormalizeForMatch(Path.GetFileNameWithoutExtension(dllPath));
         var pluginNameNorm = NormalizeForMatch(pluginName);
 
-        return new DllMetadata(dllPath, fileNameNorm, pluginNameNorm, pluginVersion);
+        return new DllMetadata(dllPath, fileNameNorm, pluginNameNorm, pluginVersion, pluginName);
     }
 
-    private record DllMetadata(string Path, string FileNameNorm, string PluginNameNorm, string PluginVersion);
+    private record DllMetadata(string Path, string FileNameNorm, string PluginNameNorm, string PluginVersion, string PluginName);
 
     /// <summary>
     /// This is a two-row edit distance: O(s·t) time and O(t) memory. For example, "mymod" to

@@ -112,7 +112,7 @@ public class CatalogueTests
         await vm.RefreshCommand.ExecuteAsync(null);
 
         var local = vm.LibraryMods.Single();
-        Assert.Equal(("handmadeplugin", "3.4.5", true), (local.Name, local.InstalledVersion, local.IsEnabled));
+        Assert.Equal(("Hand Made Plugin", "3.4.5", true), (local.Name, local.InstalledVersion, local.IsEnabled));
         vm.ToggleModCommand.Execute(local);
         Assert.True(File.Exists(dll + ".old") && !File.Exists(dll));
         await vm.RefreshCommand.ExecuteAsync(null);
