@@ -131,16 +131,18 @@ public partial class SetupWindowViewModel : ViewModelBase
         try
         {
             // A null result means the user backed out or the wait expired, not an exception.
-            _session = await _discordAuthService.LoginAsync(ServerUrl);
+            // A cancelled sign-in keeps the session from an earlier one.
+            var session = await _discordAuthService.LoginAsync(ServerUrl);
 
-            if (_session == null)
+            if (session == null)
             {
                 LoginError = "Login cancelled or timed out.";
             }
             else
             {
+                _session = session;
                 IsLoggedIn = true;
-                AccountDisplayName = _session.Username;
+                AccountDisplayName = session.Username;
             }
         }
         catch (Exception ex)
