@@ -301,9 +301,8 @@ public class BackupService
         IProgress<(string message, double percent)>? progress = null,
         CancellationToken ct = default)
     {
-        var now     = DateTime.UtcNow;
         // Second-resolution UTC id: two backups made within the same second share one folder.
-        var id      = now.ToString("yyyyMMddHHmmss");
+        var id      = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
         var destDir = Path.Combine(_backupsDir, id);
         Directory.CreateDirectory(destDir);
 
