@@ -179,8 +179,8 @@ public class BackupService
         return list.OrderByDescending(s => s.CreatedAt).ToList();
     }
 
-    /// Download an encrypted cloud backup from the server, decrypt it, extract to a local
-    /// snapshot folder, then restore from that folder.
+    /// Download a cloud backup from the server, extract it to a local snapshot folder, then
+    /// restore from that folder.
     public async Task DownloadAndRestoreCloudBackupAsync(
         BackupSnapshot snapshot,
         string serverUrl, string bearerToken,
